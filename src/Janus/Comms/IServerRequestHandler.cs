@@ -1,0 +1,9 @@
+using Crestron.SimplSharp.Cryptography.X509Certificates;
+using Crestron.SimplSharp.Net.Http;
+
+namespace Janus.Comms {
+    public interface IServerRequestHandler
+    {
+        void HandleResponse(OnHttpRequestArgs e);
+    }
+}

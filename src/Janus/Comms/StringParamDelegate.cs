@@ -1,0 +1,6 @@
+using Crestron.SimplSharp;
+
+namespace Janus.Comms
+{
+    internal delegate void StringParamDelegate(SimplSharpString str);
+}

@@ -1,0 +1,3 @@
+namespace Janus.MessageHandler {
+    internal delegate void MessageTimedOutDelegate(MessageItem msg);
+}

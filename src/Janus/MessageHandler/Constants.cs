@@ -1,0 +1,9 @@
+namespace Janus.MessageHandler {
+    public enum BlockTagsType {
+        SINGLE,
+        BLOCKSTART,
+        BLOCKEND,
+        INBLOCK,
+        NONE
+    }
+}
