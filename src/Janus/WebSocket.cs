@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.CrestronSockets;
-using Crestron.SimplSharp.Cryptography;
 using Janus.Debug;
 using Janus.Utils;
 

@@ -8,7 +8,7 @@ using IDebug = Janus.Debug.Debug;
 
 namespace Janus.Crestron.WelneVan.DirectorSeries
 {
-    class CrestronSharpMsgHandler : Janus.MessageHandler.MessageHandler
+    abstract class CrestronSharpMsgHandler : Janus.MessageHandler.MessageHandler
     {
 
         protected static readonly IDebug DBG = new IDebug(typeof(CrestronSharpMsgHandler).FullName);
@@ -25,6 +25,8 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             this.PING_TIME_PERIOD = 0;
             ENCODING = BYTE_ENCODING;
         }
+        protected abstract void _dataHandler(String msg, String tag);
+
         internal void SendMessage(MessageItem messageItem)
         {
             this.AddMessage(messageItem);
@@ -96,7 +98,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                 {
                     int breakPoint = inputBuffer.IndexOf("\r\n");
                     string processMsg = inputBuffer.Substring(0, breakPoint);					// Extract next command
-                    _parent.OnCompleteMessageReceived(processMsg, lastSent.Tag);
+                    _dataHandler(processMsg, lastSent.Tag);
                     inputBuffer = inputBuffer.Remove(0, breakPoint + 2);						// Remove the command from input buffer
 
                     protect++;

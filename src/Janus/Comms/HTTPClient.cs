@@ -5,7 +5,6 @@ using Crestron.SimplSharp;
 
 using Crestron.SimplSharp.Net.Http;
 
-using Crestron.SimplSharp.Cryptography.X509Certificates;
 
 using Janus.Debug;
 
@@ -113,19 +112,19 @@ namespace Janus.Comms {
                 {
                     if (value == HTTPReq.POST)
                     {
-                        Request.RequestType = Crestron.SimplSharp.Net.Http.RequestType.Post;
+                        Request.RequestType = global::Crestron.SimplSharp.Net.Http.RequestType.Post;
                     }
                     else if (value == HTTPReq.PUT)
                     {
-                        Request.RequestType = Crestron.SimplSharp.Net.Http.RequestType.Put;
+                        Request.RequestType = global::Crestron.SimplSharp.Net.Http.RequestType.Put;
                     }
                     else if (value == HTTPReq.DELETE)
                     {
-                        Request.RequestType = Crestron.SimplSharp.Net.Http.RequestType.Delete;
+                        Request.RequestType = global::Crestron.SimplSharp.Net.Http.RequestType.Delete;
                     } 
                     else
                     {
-                        Request.RequestType = Crestron.SimplSharp.Net.Http.RequestType.Get;
+                        Request.RequestType = global::Crestron.SimplSharp.Net.Http.RequestType.Get;
                     }
                 }
             }

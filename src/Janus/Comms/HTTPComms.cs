@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Crestron.SimplSharp.Cryptography.X509Certificates;
 using Crestron.SimplSharp.Net.Http;
 
 namespace Janus.Comms {

@@ -1,7 +1,6 @@
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net.Http;
 
-using Crestron.SimplSharp.Cryptography.X509Certificates;
 using Janus.Debug;
 
 namespace Janus.Comms

@@ -3,7 +3,6 @@ using System;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net.Http;
 
-using Crestron.SimplSharp.Cryptography.X509Certificates;
 using Janus.Debug;
 
 namespace Janus.Comms

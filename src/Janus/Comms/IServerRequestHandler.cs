@@ -1,4 +1,3 @@
-using Crestron.SimplSharp.Cryptography.X509Certificates;
 using Crestron.SimplSharp.Net.Http;
 
 namespace Janus.Comms {

@@ -49,7 +49,7 @@ namespace Janus.Discovery
                 _discoveryOn = true;
                 MSearch();
             }
-            else if (status == Socket.J_SocketStatus.NOT_CONNECTED)
+            else if (status == Socket.J_SocketStatus.DISCONNECTED)
             {
                 _discoveryOn = false;
                 if (_PollingTimer != null)

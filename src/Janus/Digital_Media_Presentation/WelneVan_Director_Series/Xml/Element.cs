@@ -1,4 +1,4 @@
-using Crestron.SimplSharp.CrestronXmlLinq;
+using System.Xml.Linq;
 using Janus.Debug;
 using Janus.Utils;
 using System;

@@ -8,7 +8,6 @@ using System.Net;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net;
 using Crestron.SimplSharp.Net.Http;
-using Crestron.SimplSharp.CrestronIO;
 using Crestron.SimplSharp.CrestronSockets;
 
 namespace Janus.Comms

@@ -1,7 +1,6 @@
 using System;
 using System.Net.Sockets;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronIO;                
 
 namespace Janus.Crestron.WelneVan.DirectorSeries
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronIO;
 using Janus;
 using Janus.Debug;
 using Janus.Utils;

@@ -1,5 +1,4 @@
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronIO;
 using Janus;
 using Janus.Debug;
 using Janus.Utils;
