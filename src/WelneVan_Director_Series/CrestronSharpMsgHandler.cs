@@ -32,6 +32,12 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             this.AddMessage(messageItem);
         }
 
+        protected override void OnConnected()
+        {
+            base.OnConnected();
+            SendNextMessage();     // Messages queued while connecting go out now
+        }
+
         protected override void SendNextPoll()
         {
             if (_pollTimer != null)
@@ -78,7 +84,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             {
                 DBG.e("OnHandleInput Command Error :: " + inputBuffer);
                 inputBuffer = "";
-                return null;
+                return inputBuffer;
             }
 
             int echoStart = inputBuffer.IndexOf(txMsg);

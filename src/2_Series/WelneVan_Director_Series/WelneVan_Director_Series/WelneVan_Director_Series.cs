@@ -300,7 +300,8 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             {
                 if (_msgHandlerNew != null)
                 {
-                    _msgHandlerNew._pollTimer.Dispose();
+                    if (_msgHandlerNew._pollTimer != null)
+                        _msgHandlerNew._pollTimer.Dispose();
                     _msgHandlerNew.CloseComms();
                     _msgHandlerNew.Dispose();
                 }
