@@ -123,7 +123,9 @@ namespace Crestron.SimplSharp.Net.Http
         /// with no response when the server can't be reached.</summary>
         public HttpClientResponse Dispatch(HttpClientRequest request)
         {
-            using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient())
+            HttpClientHandler noRedirects = new HttpClientHandler();
+            noRedirects.AllowAutoRedirect = false;
+            using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient(noRedirects))
             {
                 if (TimeoutEnabled && Timeout > 0)
                 {
@@ -144,20 +146,6 @@ namespace Crestron.SimplSharp.Net.Http
                     {
                         message.Content.Headers.TryAddWithoutValidation("Content-Type", request.Header.ContentType);
                     }
-                    if (UserName != null)
-                    {
-                        string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + Password));
-                        message.Headers.TryAddWithoutValidation("Authorization", "Basic " + credentials);
-                    }
-                    if (UserAgent != null)
-                    {
-                        message.Headers.TryAddWithoutValidation("User-Agent", UserAgent);
-                    }
-                    if (Accept != null)
-                    {
-                        message.Headers.TryAddWithoutValidation("Accept", Accept);
-                    }
-                    message.Headers.ConnectionClose = !KeepAlive;
                     foreach (HttpHeader header in request.Header)
                     {
                         if (!message.Headers.TryAddWithoutValidation(header.Name, header.Value) && message.Content != null)
@@ -165,6 +153,20 @@ namespace Crestron.SimplSharp.Net.Http
                             message.Content.Headers.TryAddWithoutValidation(header.Name, header.Value);
                         }
                     }
+                    if (UserName != null)
+                    {
+                        string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + Password));
+                        message.Headers.TryAddWithoutValidation("Authorization", "Basic " + credentials);
+                    }
+                    if (UserAgent != null && !message.Headers.Contains("User-Agent"))
+                    {
+                        message.Headers.TryAddWithoutValidation("User-Agent", UserAgent);
+                    }
+                    if (Accept != null && !message.Headers.Contains("Accept"))
+                    {
+                        message.Headers.TryAddWithoutValidation("Accept", Accept);
+                    }
+                    message.Headers.ConnectionClose = !KeepAlive;
 
                     HttpResponseMessage answer = client.SendAsync(message).GetAwaiter().GetResult();
                     HttpClientResponse response = new HttpClientResponse();

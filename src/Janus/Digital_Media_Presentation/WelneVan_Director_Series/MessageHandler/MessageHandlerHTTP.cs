@@ -101,7 +101,12 @@ namespace Janus.MessageHandler
 
         protected void OnReceivedHttpError(HTTPReq request, int statusCode, string content)
         {
+            NetworkResponseReceived();
             OnGeneralError(_currentMessage, request, statusCode, content);
+            if (!DelayNextMessage())
+            {
+                SendNextMessage();
+            }
         }
     }
 }
