@@ -21,8 +21,12 @@ namespace Janus.Discovery
 
         private AsyncTimer _PollingTimer;
 
+        /// <summary>The address the M-SEARCH is sent to: SSDP's multicast address unless set otherwise.</summary>
+        public string SearchAddress { get; set; }
+
         public UpnpDiscoverer() : base()
         {
+            SearchAddress = "239.255.255.250";
         }
 
         public override void StartDiscovery()
@@ -36,7 +40,7 @@ namespace Janus.Discovery
 			_serviceType = serviceType;
             udp.DataRX += new Socket.J_SocketRXEventHandler(DataReceive);
 			udp.SocketStatusChange += new Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
-			udp.ConnectTo("239.255.255.250",1900);
+			udp.ConnectTo(SearchAddress,1900);
         }
 
 		/// <summary>
