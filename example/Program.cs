@@ -48,7 +48,7 @@ namespace Example
                     continue;
                 }
                 named = true;
-                object[] arguments = Arguments(method.GetParameters(), words, line);
+                object[] arguments = Arguments(method.GetParameters(), words);
                 if (arguments != null)
                 {
                     try
@@ -65,31 +65,30 @@ namespace Example
             Console.WriteLine(named ? "Wrong arguments for " + words[0] : "Unknown method " + words[0]);
         }
 
-        private static object[] Arguments(ParameterInfo[] parameters, string[] words, string line)
+        private static object[] Arguments(ParameterInfo[] parameters, string[] words)
         {
+            // A SimplSharpString last takes the rest of the line; otherwise one word an argument
+            int last = parameters.Length - 1;
+            bool restOfLine = last >= 0 && parameters[last].ParameterType == typeof(SimplSharpString);
+            if (restOfLine ? words.Length <= parameters.Length : words.Length != parameters.Length + 1)
+            {
+                return null;
+            }
             object[] arguments = new object[parameters.Length];
             for (int i = 0; i < parameters.Length; i++)
             {
-                if (parameters[i].ParameterType == typeof(SimplSharpString) && i == parameters.Length - 1 && words.Length > i + 1)
-                {
-                    // A SimplSharpString takes the rest of the line
-                    arguments[i] = (SimplSharpString)string.Join(" ", words, i + 1, words.Length - i - 1);
-                    return arguments;
-                }
-                if (words.Length != parameters.Length + 1)
-                {
-                    return null;
-                }
                 try
                 {
-                    arguments[i] = Convert.ChangeType(words[i + 1], parameters[i].ParameterType);
+                    arguments[i] = (restOfLine && i == last)
+                        ? (SimplSharpString)string.Join(" ", words, i + 1, words.Length - i - 1)
+                        : Convert.ChangeType(words[i + 1], parameters[i].ParameterType);
                 }
                 catch (Exception)
                 {
                     return null;
                 }
             }
-            return words.Length == parameters.Length + 1 ? arguments : null;
+            return arguments;
         }
     }
 }
