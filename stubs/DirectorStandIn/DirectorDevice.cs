@@ -90,9 +90,9 @@ namespace WelneVan.DirectorStandIn
                     new Thread(delegate() { Serve(client); }) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
-                // Stopped
+                // Stopped (while accepting, or before the next accept)
             }
         }
 

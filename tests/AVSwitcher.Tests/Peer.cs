@@ -52,7 +52,7 @@ namespace AVSwitcherTests
                     new Thread(delegate() { Serve(client, connection); }) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
             }
         }
