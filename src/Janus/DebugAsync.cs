@@ -116,7 +116,7 @@ namespace Janus.Debug
                 _rollingTrace[_rtIndex].Add(id + msgText);
                 if(_rollingTrace[_rtIndex].Count >= ROLLING_TRACE_BLOCK_SIZE) {
                     _rtIndex++;
-                    if(_rtIndex >= _rollingTraceBlocks) {
+                    if(_rtIndex >= _rollingTrace.Length) {
                         _rtIndex = 0;
                     }
                     _rollingTrace[_rtIndex] = new List<string>();
@@ -151,10 +151,10 @@ namespace Janus.Debug
         public static void dumpRollingTrace(Regex filter)
         {
             if(_rtIndex != uint.MaxValue) {
-                for(uint i = _rtIndex; i < _rollingTraceBlocks; i++) {
+                for(uint i = _rtIndex + 1; i < _rollingTrace.Length; i++) {
                     _dumpRollingTraceBlock(i, filter);
                 }
-                for(uint i = 0; i < _rtIndex; i++) {
+                for(uint i = 0; i <= _rtIndex; i++) {
                     _dumpRollingTraceBlock(i, filter);
                 }
             }
@@ -317,12 +317,12 @@ namespace Janus.Debug
             }
 
             // First, check if there is a specific level requested for this subsystem.
-            if(!_subsystems.ContainsKey(subsystem)) {
+            int ss;
+            while(!_subsystems.TryGetValue(subsystem, out ss)) {
                 // new subsystem.  Go figure out the appropriate setting.
                 _initSubsystem(subsystem);
             }
 
-            int ss = _subsystems[subsystem];
             if(ss == -1) {
                 ss = (int)_debugLevel;    // The setting wasn't specifically set - use global level.
             }

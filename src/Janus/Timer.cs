@@ -113,7 +113,10 @@ namespace Janus.Timer
 
         private void TimerCallback(object state)
         {
-            _running = false;
+            if (_repeat == 0)
+            {
+                _running = false;     // A repeating timer runs on until stopped
+            }
             if (Callback != null)
             {
                 DBG.v((Name ?? "") + ": Calling timer callback ");

@@ -34,8 +34,19 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
 
         protected override void OnConnected()
         {
-            base.OnConnected();
-            SendNextMessage();     // Messages queued while connecting go out now
+            try
+            {
+                _messagesLock.Lock();     // AddMessage decides under this lock too: one of us sends the first message
+                base.OnConnected();
+                if (_currentMessage == null)
+                {
+                    SendNextMessage();     // Messages queued while connecting go out now
+                }
+            }
+            finally
+            {
+                _messagesLock.Unlock();
+            }
         }
 
         protected override void SendNextPoll()
@@ -88,7 +99,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             }
 
             int echoStart = inputBuffer.IndexOf(txMsg);
-            if (echoStart != -1) inputBuffer = inputBuffer.Remove(0, txMsg.Length);	// Remove the echo data from input buffer
+            if (echoStart != -1) inputBuffer = inputBuffer.Remove(echoStart, txMsg.Length);	// Remove the echo data from input buffer
             
             int sysStatusStart = inputBuffer.IndexOf("\r\n\r\n");
             

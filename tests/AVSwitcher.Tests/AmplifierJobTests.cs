@@ -40,6 +40,34 @@ namespace AVSwitcherTests
         }
 
         [Fact]
+        public void InitAgainLeavesTheOldConnectionForTheNewOne()
+        {
+            using (Host host = new Host(M6400))
+            {
+                DirectorDevice other = new DirectorDevice(0);
+                other.Start();
+                try
+                {
+                    host.Clear();
+                    host.Switcher.init("127.0.0.1", other.Port, 0, M6400);
+                    host.WaitFor("S 1 DISCONNECTED");
+                    host.WaitFor("S 1 CONNECTED");
+                    host.WaitFor("D 5 8 0");
+
+                    // The old device going away is no longer news
+                    host.Clear();
+                    host.Device.Stop();
+                    Thread.Sleep(500);
+                    Assert.Empty(host.Lines);
+                }
+                finally
+                {
+                    other.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void StatusPollReportsEveryZoneOnConnectAndThenOnItsTimer()
         {
             using (Host host = new Host(M6400))

@@ -40,6 +40,15 @@ namespace AVSwitcherTests
             host.Switcher.OnCompleteMessageReceived("on", "LOUDNESS_3");
             host.Switcher.OnCompleteMessageReceived("off", "LOUDNESS_4");
             Assert.Equal(new List<string> { "D 5 3 1", "D 5 4 0" }, host.Lines);
+
+            // A loudness set answered in the poll's form is read the same way
+            DirectorDevice device = new DirectorDevice(0);
+            using (Peer peer = new Peer(command => command == "Z3loudness1" ? "on\r\n" : string.Join("", device.Answer(command).ConvertAll(line => line + "\r\n"))))
+            using (Host connected = Host.To(peer.Port, M6400))
+            {
+                connected.Switcher.setLoudness(3, 1, "Z");
+                connected.WaitFor("D 5 3 1");
+            }
         }
 
         [Fact]
@@ -140,7 +149,7 @@ namespace AVSwitcherTests
         }
 
         [Fact]
-        public void QueueReplacesAQueuedMessageOfTheSameTag()
+        public void QueueReplacesAQueuedMessageOfTheSameTagAndSendsAHigherPriorityFirst()
         {
             using (Peer peer = new Peer(command => command + "\r\n"))
             using (RecordingHandler handler = new RecordingHandler(peer))
@@ -148,10 +157,11 @@ namespace AVSwitcherTests
                 handler.AddMessage(new MessageItem("Z1setvol10\r", "VOL1", 1000, 0));
                 handler.AddMessage(new MessageItem("Z2on\r", "POWER2", 1000, 0));
                 handler.AddMessage(new MessageItem("Z1setvol20\r", "VOL1", 1000, 0));
+                handler.AddMessage(new MessageItem("Z3off\r", "POWER3", BlockTagsType.NONE, 1000, 0, 1));
                 handler.OpenComms();
-                Assert.True(Host.Eventually(() => handler.Received.Count == 2, 3000));
-                Assert.Equal(new List<string> { "1:Z2on", "1:Z1setvol20" }, peer.Commands);
-                Assert.Equal(new List<string> { "POWER2:Z2on", "VOL1:Z1setvol20" }, handler.Received);
+                Assert.True(Host.Eventually(() => handler.Received.Count == 3, 3000));
+                Assert.Equal(new List<string> { "1:Z3off", "1:Z2on", "1:Z1setvol20" }, peer.Commands);
+                Assert.Equal(new List<string> { "POWER3:Z3off", "POWER2:Z2on", "VOL1:Z1setvol20" }, handler.Received);
                 handler.CloseComms();
             }
         }
@@ -164,6 +174,7 @@ namespace AVSwitcherTests
             {
                 handler.OpenComms();
                 handler.AddMessage(new MessageItem("Z1on\r", "POWER1", 200, 2));
+                handler.AddMessage(new MessageItem("Z2on\r", "POWER2", 200, 2));     // Waits behind Z1on, on the new connection too
                 Assert.True(Host.Eventually(() => peer.Commands.Contains("2:Z1on"), 5000), string.Join(" ", peer.Commands));
                 Assert.Equal(new List<string> { "1:Z1on", "1:Z1on", "1:Z1on", "2:Z1on" }, peer.Commands.GetRange(0, 4));
                 handler.CloseComms();
@@ -183,8 +194,7 @@ namespace AVSwitcherTests
                 peer.Reply = command => command + "\r\n";
                 peer.Drop();
                 Assert.True(Host.Eventually(() => handler.Received.Count == 2, 8000), string.Join(" ", peer.Commands));
-                Assert.Contains("2:Z1on", peer.Commands);
-                Assert.Contains("2:Z2on", peer.Commands);
+                Assert.Equal(new List<string> { "2:Z1on", "2:Z2on" }, peer.Commands.FindAll(command => command.StartsWith("2:")));
                 handler.CloseComms();
             }
         }

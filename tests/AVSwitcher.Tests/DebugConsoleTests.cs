@@ -61,6 +61,33 @@ namespace AVSwitcherTests
         }
 
         [Fact]
+        public void RollingTraceWrapsWithinItsBlocksAndPrintsOldestFirst()
+        {
+            Run(switcher =>
+            {
+                switcher.ConsoleCommand("debug rolling on");
+                switcher.ConsoleCommand("debug subsystems *,rolling_trace_blocks=60");     // More blocks than the trace was made with
+                try
+                {
+                    for (int i = 0; i < 50500; i++)
+                    {
+                        JanusDebug.DBG.e("trace " + i);
+                    }
+                    switcher.ConsoleCommand("debug rolling print");
+                    List<string> trace = Printed(" E trace ");
+                    Assert.Equal(49500, trace.Count);
+                    Assert.EndsWith("E trace 1000", trace[0]);
+                    Assert.EndsWith("E trace 50499", trace[trace.Count - 1]);
+                }
+                finally
+                {
+                    switcher.ConsoleCommand("debug rolling off");
+                    switcher.ConsoleCommand("debug subsystems *");
+                }
+            });
+        }
+
+        [Fact]
         public void BadAddressIsLoggedAndConnectsNowhere()
         {
             List<string> status = new List<string>();

@@ -25,8 +25,9 @@ namespace Janus.MessageHandler
         {
         }
         
-        public MessageItem(MessageItem messageItem) : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, 0)
+        public MessageItem(MessageItem messageItem) : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, messageItem.Priority)
         {
+            InhibitTimer = messageItem.InhibitTimer;
         }
 
         public MessageItem(object message, string tag, BlockTagsType position, int timeout,
@@ -79,7 +80,7 @@ namespace Janus.MessageHandler
         }
 
         public MessageItem(object message, string tag, BlockTagsType position, int timeout, int retries, int priority)
-            : this(message, tag, position, timeout, null, retries, 0)
+            : this(message, tag, position, timeout, null, retries, priority)
         {
         }
 

@@ -44,7 +44,12 @@ namespace Janus.MessageHandler
         {
             DBG.d("Initialized message handler");
             Initialize();
-            if (_comms != null) _comms.Disconnect();
+            if (_comms != null)
+            {
+                _comms.Disconnect();
+                _comms.onConnectionStatusChanged -= new ConnectionStatusChangedEventHandler(OnConnectionStatusChanged);
+                _comms.onReceivedFromNetwork -= new ReceivedFromNetworkEventHandler(OnReceivedFromNetwork);
+            }
             _comms = comms;
             _comms.onConnectionStatusChanged += new ConnectionStatusChangedEventHandler (OnConnectionStatusChanged);
             _comms.onReceivedFromNetwork += new ReceivedFromNetworkEventHandler(OnReceivedFromNetwork);
@@ -94,7 +99,7 @@ namespace Janus.MessageHandler
         {
             more = false;
             async = false;
-            return "";
+            return null;
         }
         protected virtual string OnHandleInputOnClose(string inputBuffer, MessageItem lastSent, out bool retryLastSent)
         {
@@ -142,6 +147,13 @@ namespace Janus.MessageHandler
                     _spacedData = msgTest.Substring(1);
                     _spacedTimeout = msg.Timeout;
                     _spacedRetry = msg.Retries;
+                    if (!_hasSerialEcho)
+                    {
+                        while (_spacedData.Length > 0)
+                        {
+                            SendNextSpacedChar();     // No echo to wait for: each character goes out on its own, in turn
+                        }
+                    }
                 }
             }
         }
@@ -179,6 +191,7 @@ namespace Janus.MessageHandler
                     _currentMessage = null;
                     if (retryLastSent)
                     {
+                        int next = 0;     // Unconfirmed messages go back ahead of the queue's equal and lesser priorities, in order
                         while (_lstRetry.Count > 0)
                         {
                             MessageItem meta = (MessageItem)_lstRetry.First();
@@ -187,7 +200,8 @@ namespace Janus.MessageHandler
                             {
                                 _messagesLock.Lock();
                                 meta.markAsQueued();
-                                _lstMessages.Add(meta);
+                                for (; next < _lstMessages.Count && _lstMessages[next].Priority > meta.Priority; next++) ;
+                                _lstMessages.Insert(next++, meta);
                             }
                             finally
                             {

@@ -268,10 +268,18 @@ namespace Janus.MessageHandler
                 DBG.w("Queue has been blocked for 2 minutes. Cancelling wait for response to [" + _currentMessage.Tag + "]: " + _safeMsg(_currentMessage.Message));
                 _currentMessage = null;
             }
-            if (_connectState == MessageHandlerBase.OPERATIONAL && _currentMessage == null)
+            try
             {
-                SendNextMessage();
-                return;
+                _messagesLock.Lock();     // Against a handler that sends on connecting: only one message goes out
+                if (_connectState == MessageHandlerBase.OPERATIONAL && _currentMessage == null)
+                {
+                    SendNextMessage();
+                    return;
+                }
+            }
+            finally
+            {
+                _messagesLock.Unlock();
             }
             if (_commsOpen) Connect();
 
@@ -377,9 +385,10 @@ namespace Janus.MessageHandler
                     {
                         _connectingFailedTimer.Stop();
                     }
-                    _connectingFailedTimer = new AsyncTimer("ConnectingFailedTimer");
-                    _connectingFailedTimer.Callback = new TimerCallback(OnConnectingFailedCallback);
-                    _connectingFailedTimer.Start(CONNECTION_TIMEOUT);
+                    AsyncTimer connectingFailedTimer = new AsyncTimer("ConnectingFailedTimer");     // A connection made meanwhile clears the field
+                    connectingFailedTimer.Callback = new TimerCallback(OnConnectingFailedCallback);
+                    _connectingFailedTimer = connectingFailedTimer;
+                    connectingFailedTimer.Start(CONNECTION_TIMEOUT);
                 }
             }
         }
@@ -408,6 +417,7 @@ namespace Janus.MessageHandler
             {
                 if (_connectState == MessageHandlerBase.OPERATIONAL && _currentMessage != null)
                 {
+                    int next = 0;     // Unconfirmed messages go back ahead of the queue's equal and lesser priorities, in order
                     while (_lstRetry.Count > 0)
                     {
                         MessageItem meta = (MessageItem)_lstRetry.First();
@@ -419,7 +429,8 @@ namespace Janus.MessageHandler
                             {
                                 _messagesLock.Lock();
                                 meta.markAsQueued();
-                                _lstMessages.Add(meta);
+                                for (; next < _lstMessages.Count && _lstMessages[next].Priority > meta.Priority; next++) ;
+                                _lstMessages.Insert(next++, meta);
                             }
                             finally
                             {

@@ -219,13 +219,13 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
         
         private int[] MAX_ZONES = { 0, 8, 6, 10, 4 };
         private int[] zoneVolume = new int[16];
-        private int[] zoneTargetVolume = new int[16];
+        private int[] zoneTargetVolume = Enumerable.Repeat(-1, 16).ToArray();     // -1: no target
         private bool throttleVolume = false;
         private int[] zoneBass = new int[16];
-        private int[] zoneTargetBass = new int[16];
+        private int[] zoneTargetBass = Enumerable.Repeat(-1, 16).ToArray();     // -1: no target
         private bool throttleBass = false;
         private int[] zoneTreble = new int[16];
-        private int[] zoneTargetTreble = new int[16];
+        private int[] zoneTargetTreble = Enumerable.Repeat(-1, 16).ToArray();     // -1: no target
         private bool throttleTreble = false;
         private int[] zoneMute = new int[16];
         private int[] zoneGroup = new int[16];
@@ -506,6 +506,13 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             var socket = new Janus.Comms.TCPSocketClient();
             socket.Initialise(Ip_Address, Port, 32000);
 
+            if (_msgHandlerNew != null)     // Called again: the previous connection and its poll go first
+            {
+                if (_msgHandlerNew._pollTimer != null)
+                    _msgHandlerNew._pollTimer.Dispose();
+                _msgHandlerNew.CloseComms();
+                _msgHandlerNew.Dispose();
+            }
             _msgHandlerNew = new CrestronSharpMsgHandler(this);
 
             _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;            
@@ -966,10 +973,11 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
         {
             for (var i = 1; i <= (zoneTargetVolume.Length - 1); i++)
             {
-                if (zoneTargetVolume[i] > 0)
+                if (zoneTargetVolume[i] >= 0)
                 {
                     this.updateVolumeFb((ushort)i, (ushort)zoneTargetVolume[i]);
                     zoneVolume[i] = zoneTargetVolume[i];
+                    zoneTargetVolume[i] = -1;     // Applied: no target until the next report
                 }
 
             }
@@ -1000,10 +1008,11 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
         {
             for (var i = 1; i <= (zoneTargetBass.Length - 1); i++)
             {
-                if (zoneTargetBass[i] > 0)
+                if (zoneTargetBass[i] >= 0)
                 {
                     this.updateBassFb((ushort)i, (ushort)zoneTargetBass[i]);
                     zoneBass[i] = zoneTargetBass[i];
+                    zoneTargetBass[i] = -1;     // Applied: no target until the next report
                 }
 
             }
@@ -1033,10 +1042,11 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
         {
             for (var i = 1; i <= (zoneTargetTreble.Length - 1); i++)
             {
-                if (zoneTargetTreble[i] > 0)
+                if (zoneTargetTreble[i] >= 0)
                 {
                     updateTrebleFb((ushort)i, (ushort)zoneTargetTreble[i]);
                     zoneTreble[i] = zoneTargetTreble[i];
+                    zoneTargetTreble[i] = -1;     // Applied: no target until the next report
                 }
 
             }
@@ -1175,7 +1185,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                 string cmd;
                 string zoneType = checkedForDigitalZone(type, zone);
                 cmd = zoneType + "loudness" + state;
-                sendToQueue(cmd, "LOUDNESS" + zone.ToString());
+                sendToQueue(cmd, "LOUDNESS_" + zone.ToString());
             }
             else
             {

@@ -7,7 +7,7 @@ namespace Janus.Utils
         public static int? ParseOrNull(string value)
         {
             long? parsed = Long.ParseOrNull(value);
-            if (parsed == null)
+            if (parsed == null || parsed < int.MinValue || parsed > int.MaxValue)
             {
                 return null;
             }

@@ -99,6 +99,11 @@ namespace Janus.Comms
         public override void ConnectTo(string host, int port, int bufferSize )
         {
             DBG.d("TCP Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
+            if(null != _client && (host != _client.AddressClientConnectedTo || port != _client.PortNumber))
+            {
+                _client.Dispose();     // A new endpoint needs a new client
+                _client = null;
+            }
             if(null == _client )
             {
                 _client = new TCPClient(host, port, bufferSize);
