@@ -101,6 +101,11 @@ namespace Janus.Comms
 		public override void ConnectTo(string host, int port, int bufferSize)
 		{
 			DBG.d("SSL Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
+			if (this._client != null && (host != this._client.AddressClientConnectedTo || port != this._client.PortNumber || bufferSize != this._client.IncomingDataBuffer.Length))
+			{
+				this._client.Dispose();     // A new endpoint or buffer needs a new client
+				this._client = null;
+			}
 
 			if (this._client == null)
 			{        
@@ -119,6 +124,11 @@ namespace Janus.Comms
 			{
 				// Try to disconnect first in case already connected
 				this._client.DisconnectFromServer();
+				if (this._client == null)
+				{
+					ConnectTo(host, port, bufferSize);     // It was connected, so it is disposed now: connect a new one
+					return;
+				}
 				this._client.ConnectToServerAsync(dummy =>
 				{
 					// Do nothing here
@@ -198,7 +208,11 @@ namespace Janus.Comms
 					break;
 				default:
 					status = J_SocketStatus.DISCONNECTED;
-					this._client.Dispose();
+					myTCPClient.Dispose();
+					if (myTCPClient == this._client)
+					{
+						this._client = null;     // Disposed: the next Connect makes a new one
+					}
 					break;
 			}
 			Raise_SocketStatusChange(this, status);

@@ -223,6 +223,13 @@ namespace Janus.Comms
 					{
 						onConnectionStatusChanged(true);
 					}
+
+					// The first frames may have come in the same read as the response's header
+					int firstFrame = this._preNegotiatedBuffer.IndexOf("\r\n\r\n") + 4 - (this._preNegotiatedBuffer.Length - theData.Length);
+					if (firstFrame < theData.Length)
+					{
+						RX(this, theData.Skip(firstFrame).ToArray());
+					}
 				}
 				else
 				{
@@ -363,6 +370,9 @@ namespace Janus.Comms
 			{
 				DBG.v("ADTSB in loop");
 				more = false;
+				maskSet = false;
+				payloadLength = -1;
+				headerLen = 0;
 				if (_posInBuffer != 0) {
 					DBG.v("ADTSB _posInBuffer: " + _posInBuffer);
 					if (_rxBuffer [0] >> 4 != 0 && _rxBuffer [0] >> 4 != 8) {
@@ -483,7 +493,7 @@ namespace Janus.Comms
 
 										if (maskSet)
 										{
-											_secondaryBuffer[_posInSecondaryBuffer] = (byte)(_secondaryBuffer[ctr] ^ mask[ctr % 4]);
+											_secondaryBuffer[_posInSecondaryBuffer] = (byte)(_secondaryBuffer[_posInSecondaryBuffer] ^ mask[ctr % 4]);
 										}
 									}
 								}
@@ -499,7 +509,12 @@ namespace Janus.Comms
 							case 0x9: // Ping
 
 								DBG.v("ADTSB ping frame");
-								byte[] pongFrame = ToWebSocketPacket(toRet);
+								byte[] pingData = new byte[payloadLength];     // The pong carries the ping's data back
+								for (int i = 0; i < payloadLength; ++i)
+								{
+									pingData[i] = (byte)(_rxBuffer[headerLen + i] ^ mask[i % 4]);
+								}
+								byte[] pongFrame = ToWebSocketPacket(pingData);
 								pongFrame[0] = (byte)0x8A;
 								TcpClient.SendDataASync (pongFrame);
 								toRet = new byte[0];

@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Janus.Comms;
 using Janus.MessageHandler;
@@ -6,7 +9,7 @@ using Xunit;
 
 namespace AVSwitcherTests
 {
-    /// <summary>The Janus building blocks under the jobs: the TCP client, and MessageHandler's character spacing.</summary>
+    /// <summary>The Janus building blocks under the jobs: the TCP client, MessageHandler's character spacing and the WebSocket.</summary>
     public class JanusPartsTests
     {
         [Fact]
@@ -46,6 +49,44 @@ namespace AVSwitcherTests
                 Assert.Equal(new List<string> { "1:Z1on", "1:Z2on" }, peer.Commands);
                 handler.CloseComms();
             }
+        }
+
+        [Fact]
+        public void WebSocketDeliversAFrameThatCameWithTheUpgradeResponse()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(delegate()
+            {
+                try
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    {
+                        NetworkStream stream = client.GetStream();
+                        string request = "";
+                        byte[] data = new byte[4096];
+                        int count;
+                        while (!request.Contains("\r\n\r\n") && (count = stream.Read(data, 0, data.Length)) > 0)
+                        {
+                            request += Encoding.ASCII.GetString(data, 0, count);
+                        }
+                        List<byte> answer = new List<byte>(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n"));
+                        answer.AddRange(new byte[] { 0x81, 0x02, (byte)'h', (byte)'i' });
+                        stream.Write(answer.ToArray(), 0, answer.Count);
+                        Thread.Sleep(2000);
+                    }
+                }
+                catch (System.Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+
+            List<string> received = new List<string>();
+            WebSocket socket = new WebSocket();
+            socket.onReceivedFromNetwork += data => { lock (received) { received.Add(Encoding.ASCII.GetString(data)); } };
+            socket.ConnectTo("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 1000, "/");
+            Assert.True(Host.Eventually(() => received.Contains("hi"), 3000));
+            listener.Stop();
         }
     }
 }

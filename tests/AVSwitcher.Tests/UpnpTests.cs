@@ -7,6 +7,7 @@ using System.Threading;
 using Crestron.SimplSharp.Net.Http;
 using Janus.Comms;
 using Janus.Discovery;
+using Janus.Xml;
 using Xunit;
 
 namespace AVSwitcherTests
@@ -67,8 +68,13 @@ namespace AVSwitcherTests
             return "HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\n" + (location == null ? "" : "LOCATION: " + location + "\r\n") + "ST: upnp:rootdevice\r\n\r\n";
         }
 
-        /// <summary>Search with the given answers and return what was discovered once the last answer is.</summary>
         private static List<UpnpDevice> Discover(params string[] answers)
+        {
+            return Discover(new UpnpDiscoverer(), "urn:schemas-upnp-org:device:MediaRenderer:1", answers);
+        }
+
+        /// <summary>Search for the service type (null: the parameterless search) with the given answers and return what was discovered.</summary>
+        private static List<UpnpDevice> Discover(UpnpDiscoverer discoverer, string serviceType, string[] answers)
         {
             int port = HttpTests.FreePort();
             string url = "http://127.0.0.1:" + port;
@@ -80,22 +86,31 @@ namespace AVSwitcherTests
                     : "not xml at all";
             });
             List<UpnpDevice> found = new List<UpnpDevice>();
-            UpnpDiscoverer discoverer = new UpnpDiscoverer();
             discoverer.SearchAddress = "127.0.0.1";
-            discoverer.DeviceDiscovered += delegate(Discoverer<UpnpDevice> from, UpnpDevice device) { lock (found) { found.Add(device); } };
+            Discoverer<UpnpDevice>.DiscoveredEventHandler onFound = delegate(Discoverer<UpnpDevice> from, UpnpDevice device) { lock (found) { found.Add(device); } };
+            discoverer.DeviceDiscovered += onFound;
             using (SsdpDevice device = new SsdpDevice())
             {
                 device.Answers = Array.ConvertAll(answers, location => Answer(location == null ? null : location.Replace("{url}", url)));
-                discoverer.StartDiscovery("urn:schemas-upnp-org:device:MediaRenderer:1");
+                if (serviceType == null)
+                {
+                    discoverer.StartDiscovery();
+                }
+                else
+                {
+                    discoverer.StartDiscovery(serviceType);
+                }
                 try
                 {
                     Assert.True(Host.Eventually(() => found.Count > 0, 5000), "nothing discovered");
+                    Thread.Sleep(300);      // Time for an answer handled twice to show
                     Assert.True(discoverer.DiscoveryOn);
-                    Assert.Contains("ST: urn:schemas-upnp-org:device:MediaRenderer:1\r\n", device.Searches[0]);
+                    Assert.Contains("ST: " + (serviceType ?? "ssdp:all") + "\r\n", device.Searches[0]);
                 }
                 finally
                 {
                     discoverer.StopDiscovery();
+                    discoverer.DeviceDiscovered -= onFound;
                     descriptions.StopListener();
                 }
                 Assert.False(discoverer.DiscoveryOn);
@@ -130,6 +145,22 @@ namespace AVSwitcherTests
             List<UpnpDevice> found = Discover(null, "http://127.0.0.1:" + HttpTests.FreePort() + "/ns.xml", "{url}/notxml", "{url}/plain.xml");
             Assert.Single(found);
             Assert.Equal("plain", found[0].SerialNumber);
+        }
+
+        [Fact]
+        public void TheParameterlessSearchAsksForAllAndARestartedDiscoveryHandlesEachAnswerOnce()
+        {
+            UpnpDiscoverer discoverer = new UpnpDiscoverer();
+            Assert.Single(Discover(discoverer, null, new string[] { "{url}/plain.xml" }));
+            Assert.Single(Discover(discoverer, null, new string[] { "{url}/plain.xml" }));
+        }
+
+        [Fact]
+        public void ElementListsFollowTheDefaultNamespaceAndAreEmptyForAMissingPath()
+        {
+            Element root = Element.Parse(string.Format(DESCRIPTION, " xmlns=\"urn:schemas-upnp-org:device-1-0\"", "ns"));
+            Assert.Single(root.GetElementList("device"));
+            Assert.Empty(root.GetElement("device.iconList").GetElementList("icon"));
         }
     }
 }

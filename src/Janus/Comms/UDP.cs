@@ -55,6 +55,10 @@ namespace Janus.Comms
         {
             DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
+            if (_client != null)
+            {
+                _client.Dispose();
+            }
             _client = new UDPServer(host, port, bufferSize);
             _client.EnableUDPServer();
             _client.ReceiveDataAsync(_onCrestronSocketReceive);

@@ -31,7 +31,7 @@ namespace Janus.Discovery
 
         public override void StartDiscovery()
         {
-            StartDiscovery("");
+            StartDiscovery("ssdp:all");
         }
 
         public virtual void StartDiscovery(String serviceType)
@@ -73,6 +73,8 @@ namespace Janus.Discovery
         {
             DBG.i("Stopping discovery");
             udp.Disconnect();
+            udp.DataRX -= new Socket.J_SocketRXEventHandler(DataReceive);
+            udp.SocketStatusChange -= new Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
         }
 
         private void MSearch()

@@ -98,7 +98,11 @@ namespace Janus.Xml
 
         public List<Element> GetElementList(String name)
         {
-            return _element.Elements(name).Select(
+            if (IsNull())
+            {
+                return new List<Element>();
+            }
+            return _element.Elements(_element.GetDefaultNamespace() + name).Select(
                 (xElement) =>
                 {
                     return new Element(xElement);
@@ -108,6 +112,10 @@ namespace Janus.Xml
 
         public List<Element> GetElementList()
         {
+            if (IsNull())
+            {
+                return new List<Element>();
+            }
             return _element.Elements().Select(
                 (xElement) =>
                 {

@@ -50,10 +50,11 @@ namespace Janus.Discovery
         protected void RaiseDiscovery(T found)
         {
             DBG.d("RaiseDiscovery");
-            if(null != _DeviceDiscovered)
+            DiscoveredEventHandler discovered = _DeviceDiscovered;
+            if(null != discovered)
             {
                 DBG.v("RaiseDiscovery1");
-                _DeviceDiscovered(this, found);
+                discovered(this, found);
             }
         }
 
@@ -91,10 +92,11 @@ namespace Janus.Discovery
         protected void RaiseOffline(T offline)
         {
             DBG.d("RaiseOffline");
-            if (null != _DeviceOffline)
+            DiscoveredEventHandler offlineHandlers = _DeviceOffline;
+            if (null != offlineHandlers)
             {
                 DBG.v("RaiseOffline1");
-                _DeviceOffline(this, offline);
+                offlineHandlers(this, offline);
             }
         }
 

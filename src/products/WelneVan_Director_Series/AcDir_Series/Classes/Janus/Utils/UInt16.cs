@@ -7,7 +7,7 @@ namespace Janus.Utils
         public static ushort? ParseOrNull(string value)
         {
             long? forceLong = Long.ParseOrNull(value);
-            if (!forceLong.HasValue)
+            if (!forceLong.HasValue || forceLong < ushort.MinValue || forceLong > ushort.MaxValue)
             {
                 return null;
             }
