@@ -554,7 +554,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
 #region Private executive functions
         private void ConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == 32767)
+            if (newState == MessageHandler.MessageHandlerBase.OPERATIONAL)
             {
                 DBG.d("CONNECTED");
                 if ((_connected == false) || (_connected == null))
@@ -637,10 +637,10 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                             updateGroup(zone, int.Parse(param));
                             break;
                         case "ass":
-                            updateBass(zone, int.Parse(param) + 10);
+                            updateBass(zone, int.Parse(param) + (int)Bass.OFFSET);
                             break;
                         case "treble":
-                            updateTreble(zone, int.Parse(param) + 10);
+                            updateTreble(zone, int.Parse(param) + (int)Treble.OFFSET);
                             break;
                         default:
                             DBG.v("RX CMD : Not Processed : " + cmd);
@@ -748,12 +748,12 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                     break;
                 case (int)csvMap.BASS:
                     val = int.Parse(value);
-                    val = val + 10;
+                    val = val + (int)Bass.OFFSET;
                     updateBass(zone, val);
                     break;
                 case (int)csvMap.TREBLE:
                     val = int.Parse(value);
-                    val = val + 10;
+                    val = val + (int)Treble.OFFSET;
                     updateTreble(zone, val);
                     break;
                 case (int)csvMap.EQ:
@@ -914,15 +914,15 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                     switch (param2)
                     {
                         case "1":
-                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), 15);
+                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), (uint)Inputs.LOCAL);
                             break;
                         case "2":
                         case "a":
-                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), 13);
+                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), (uint)Inputs.BUS_A);
                             break;
                         case "3":
                         case "b":
-                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), 14);
+                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), (uint)Inputs.BUS_B);
                             break;
                         default:
                             break;
@@ -930,7 +930,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                     break;
 
                 case "LX":// we have a local source input select
-                    AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), 15);
+                    AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), (uint)Inputs.LOCAL);
                     break;
 
                 default:
@@ -1262,7 +1262,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                 if (valueCheck(state, (int)Treble.MAX, (int)Treble.MIN))
                 {
                     string cmd;
-                    int ac_val = state - (int)Bass.OFFSET;
+                    int ac_val = state - (int)Treble.OFFSET;
                     string zoneType = checkedForDigitalZone(type, zone);
                     cmd = zoneType + "settreble" + ac_val.ToString();
                     sendToQueue(cmd, "SET_TREBLE" + zone.ToString());
