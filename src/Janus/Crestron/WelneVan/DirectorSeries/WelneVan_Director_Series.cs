@@ -825,8 +825,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             int zone;
             try
             {
-                var tmp = Regex.Replace(digiZone, @"[a-zA-Z]+", "");
-                zone = (ushort)(UInt16.Parse(tmp));
+                zone = UInt16.Parse(Regex.Replace(digiZone, @"[a-zA-Z]+", ""));
             }
             catch (Exception e)
             {
@@ -975,7 +974,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             {
                 if (zoneTargetVolume[i] >= 0)
                 {
-                    this.updateVolumeFb((ushort)i, (ushort)zoneTargetVolume[i]);
+                    this.updateVolumeFb(i, zoneTargetVolume[i]);
                     zoneVolume[i] = zoneTargetVolume[i];
                     zoneTargetVolume[i] = -1;     // Applied: no target until the next report
                 }
@@ -1010,7 +1009,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             {
                 if (zoneTargetBass[i] >= 0)
                 {
-                    this.updateBassFb((ushort)i, (ushort)zoneTargetBass[i]);
+                    this.updateBassFb(i, zoneTargetBass[i]);
                     zoneBass[i] = zoneTargetBass[i];
                     zoneTargetBass[i] = -1;     // Applied: no target until the next report
                 }
@@ -1044,7 +1043,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             {
                 if (zoneTargetTreble[i] >= 0)
                 {
-                    updateTrebleFb((ushort)i, (ushort)zoneTargetTreble[i]);
+                    updateTrebleFb(i, zoneTargetTreble[i]);
                     zoneTreble[i] = zoneTargetTreble[i];
                     zoneTargetTreble[i] = -1;     // Applied: no target until the next report
                 }
@@ -1077,8 +1076,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
 
         public string getCmdState(int state)
         {
-            string cmdState = (state == 1) ? "on" : "off";
-            return cmdState;
+            return (state == 1) ? "on" : "off";
         }
         
         #endregion
@@ -1317,12 +1315,12 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                     if (direction == "UP")
                     {
                         var vol_val = zoneVolume[zone] + (int)Volumes.INCREMENT;
-                        this.setVolume(zone, (ushort)vol_val, type);
+                        this.setVolume(zone, vol_val, type);
                     }
                     else
                     {
                         var vol_val = zoneVolume[zone] - (int)Volumes.INCREMENT;
-                        this.setVolume(zone, (ushort)vol_val, type);
+                        this.setVolume(zone, vol_val, type);
                     }
 
                 }
@@ -1370,12 +1368,12 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                     if (direction == "UP")
                     {
                         var vol_val = zoneBass[zone] + (int)Bass.INCREMENT;
-                        this.setBass(zone, (ushort)vol_val, type);
+                        this.setBass(zone, vol_val, type);
                     }
                     else
                     {
                         var vol_val = zoneBass[zone] - (int)Bass.INCREMENT;
-                        this.setBass(zone, (ushort)vol_val, type);
+                        this.setBass(zone, vol_val, type);
                     }
 
                 }
@@ -1422,12 +1420,12 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
                     if (direction == "UP")
                     {
                         var vol_val = zoneTreble[zone] + (int)Treble.INCREMENT;
-                        this.setTreble(zone, (ushort)vol_val, type);
+                        this.setTreble(zone, vol_val, type);
                     }
                     else
                     {
                         var vol_val = zoneTreble[zone] - (int)Treble.INCREMENT;
-                        this.setTreble(zone, (ushort)vol_val, type);
+                        this.setTreble(zone, vol_val, type);
                     }
 
                 }
