@@ -10,9 +10,9 @@ using Janus.Timer;
 namespace Janus.Crestron.WelneVan.DirectorSeries
 {
     /// <summary>
-    /// WelneVan D2and Series.
+    /// WelneVan Director Series.
     /// 
-    /// This class is responsible for the comms to/from and control of a WelneVan - D2and Series via Ethernet.
+    /// This class is responsible for the comms to/from and control of a WelneVan - Director Series via Ethernet.
     /// 
     /// 
     /// This driver also requires 
@@ -66,8 +66,8 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
         /// </summary>
         /// <param name="value"></param>
         /// <param name="value2"></param>
-        /// <param name="str"></param>
-        public delegate void IntArrayParamDelegate(uint value, uint value2, uint str);
+        /// <param name="value3"></param>
+        public delegate void IntArrayParamDelegate(uint value, uint value2, uint value3);
 
 
         #endregion
