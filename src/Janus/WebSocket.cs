@@ -539,7 +539,7 @@ namespace Janus.Comms
 
 								break;
 							default:
-								// _opcodes "XSL - dataframe" and higher are undefined in spec
+								// The other opcodes are undefined in the spec
 								break;
 						}
 

@@ -137,14 +137,14 @@ namespace Janus.MessageHandler
                 }
                 else
                 {
-                    string msgTest = msg.Message.ToString();
+                    string msgText = msg.Message.ToString();
                     StartQueueTimer(msg.Timeout, msg.Retries);
                     StartEchoTimer();
-                    _spacedChar = msgTest[0];
+                    _spacedChar = msgText[0];
                     outputData = ENCODING.GetBytes(_spacedChar.ToString().ToCharArray());
                     DBG.dbin("COMMS > ", outputData, "COMMS");
                     _comms.SendData(outputData);
-                    _spacedData = msgTest.Substring(1);
+                    _spacedData = msgText.Substring(1);
                     _spacedTimeout = msg.Timeout;
                     _spacedRetry = msg.Retries;
                     if (!_hasSerialEcho)

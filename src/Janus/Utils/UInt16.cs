@@ -6,13 +6,13 @@ namespace Janus.Utils
     {
         public static ushort? ParseOrNull(string value)
         {
-            long? forceLong = Long.ParseOrNull(value);
-            if (!forceLong.HasValue || forceLong < ushort.MinValue || forceLong > ushort.MaxValue)
+            long? parsed = Long.ParseOrNull(value);
+            if (!parsed.HasValue || parsed < ushort.MinValue || parsed > ushort.MaxValue)
             {
                 return null;
             }
 
-            return (ushort)forceLong.GetValueOrDefault();
+            return (ushort)parsed.GetValueOrDefault();
         }
     }
 }
