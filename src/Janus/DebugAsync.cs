@@ -178,8 +178,7 @@ namespace Janus.Debug
         public void binary(string header, byte[] data, string subsystem, uint level, uint maxDebugLen)
         {
             if(_anyDebugWanted) {
-                Func<string> f = null;
-                f = () =>
+                Func<string> f = () =>
                     {
                     return header + ( data == null ? "null" : "" ) + hexify(data, maxDebugLen);
                 };

@@ -315,12 +315,12 @@ namespace Janus.Comms
 
 			if (theData.Length < 126)
 			{
-				frameLength = new byte[1] { (byte)((int)128 | (int)theData.Length) };    
+				frameLength = new byte[1] { (byte)(128 | theData.Length) };    
 			}
 			else if (theData.Length <= 65535)
 			{      
 				frameLength = new byte[3];
-				frameLength[0] = (byte)(0xfe);
+				frameLength[0] = 0xfe;
 				frameLength[1] = (byte)(theData.Length >> 8);
 				frameLength[2] = (byte)(theData.Length & 255);
 			}
@@ -448,7 +448,7 @@ namespace Janus.Comms
 							mask[3] = _rxBuffer[headerLen - 1];
 						}
 
-						switch ((int)(_rxBuffer[0] & 15))
+						switch (_rxBuffer[0] & 15)
 						{
 							case 0x0: // Continuation frame
 							case 0x1: // Text
@@ -515,7 +515,7 @@ namespace Janus.Comms
 									pingData[i] = (byte)(_rxBuffer[headerLen + i] ^ mask[i % 4]);
 								}
 								byte[] pongFrame = ToWebSocketPacket(pingData);
-								pongFrame[0] = (byte)0x8A;
+								pongFrame[0] = 0x8A;
 								TcpClient.SendDataASync (pongFrame);
 								toRet = new byte[0];
 
@@ -633,7 +633,7 @@ namespace Janus.Comms
 		public void SendPing()
 		{
 			byte[] p = ToWebSocketPacket(System.Text.Encoding.ASCII.GetBytes("PING"));
-			p[0] = (byte)(0x89);
+			p[0] = 0x89;
 			TcpClient.SendDataASync(p);
 		}      
 

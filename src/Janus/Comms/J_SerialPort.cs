@@ -65,12 +65,12 @@ namespace Janus.Comms
         {
             if (null != _DataRX)
             {
-                var val = Comms.BYTE_ENCODING.GetBytes(rx.ToString());
+                var val = Comms.BYTE_ENCODING.GetBytes(rx);
                 _DataRX(this, val);
             }
             if (onReceivedFromNetwork != null)
             {
-                var val = Comms.BYTE_ENCODING.GetBytes(rx.ToString());
+                var val = Comms.BYTE_ENCODING.GetBytes(rx);
                 onReceivedFromNetwork(val);
             }
         }
@@ -79,7 +79,7 @@ namespace Janus.Comms
             DBG.d("Serial send: " + msg.Length);
             if (SerialTxDelegate != null)
             {
-                SerialTxDelegate((SimplSharpString)Comms.BYTE_ENCODING.GetString(msg, 0, msg.Length));
+                SerialTxDelegate(Comms.BYTE_ENCODING.GetString(msg, 0, msg.Length));
             }
             else
             {

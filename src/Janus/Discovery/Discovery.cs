@@ -139,7 +139,7 @@ namespace Janus.Discovery
                             String mxml = null;
                             try
                             {
-                                mxml = httpFetch.GetRequest(url, (Dictionary<string, string>)null);
+                                mxml = httpFetch.GetRequest(url, null);
                             }
                             catch 
                             {

@@ -194,7 +194,7 @@ namespace Janus.MessageHandler
                         int next = 0;     // Unconfirmed messages go back ahead of the queue's equal and lesser priorities, in order
                         while (_lstRetry.Count > 0)
                         {
-                            MessageItem meta = (MessageItem)_lstRetry.First();
+                            MessageItem meta = _lstRetry.First();
                             _lstRetry.RemoveAt(0);
                             try
                             {
@@ -248,7 +248,6 @@ namespace Janus.MessageHandler
                         bool more;
                         bool async;
                         result = OnHandleInput(_inputBuffer, lastSent, out more, out async);
-                        bool moreComing = more;
                         if (result == null)
                         {
                             DBG.d("_onReceivedFromNetwork " + "nothing more to process (handled = " + alreadyHandled + ", moreComing = " + more + ")");
@@ -257,10 +256,10 @@ namespace Janus.MessageHandler
                         {
                             if ((!async) && (!alreadyHandled)) // asynch notifications can come in any time 
                             { // even when other messages are being serviced
-                                alreadyHandled = !moreComing;
+                                alreadyHandled = !more;
                             }
                             _inputBuffer = result;
-                            DBG.d("_onReceivedFromNetwork " + "complete message, handled = " + alreadyHandled + " more = " + moreComing + " async = " + async + " input len = " + ((_inputBuffer == null)?0:_inputBuffer.Length) + " inputBuffer = " + _inputBuffer);
+                            DBG.d("_onReceivedFromNetwork " + "complete message, handled = " + alreadyHandled + " more = " + more + " async = " + async + " input len = " + ((_inputBuffer == null)?0:_inputBuffer.Length) + " inputBuffer = " + _inputBuffer);
                         }
                     }
                     catch (Exception ex)

@@ -420,7 +420,7 @@ namespace Janus.MessageHandler
                     int next = 0;     // Unconfirmed messages go back ahead of the queue's equal and lesser priorities, in order
                     while (_lstRetry.Count > 0)
                     {
-                        MessageItem meta = (MessageItem)_lstRetry.First();
+                        MessageItem meta = _lstRetry.First();
                         DBG.v(() => { return "Meta: " + _safeMsg(meta.Message); });
                         _lstRetry.RemoveAt(0);
                         if (!discardRetryQueue)
@@ -573,7 +573,7 @@ namespace Janus.MessageHandler
                 _messagesLock.Lock();
                 while (msg.Message == null && _lstMessages.Count > 0)
                 {
-                    msg = (MessageItem)_lstMessages.First();
+                    msg = _lstMessages.First();
                     _lstMessages.RemoveAt(0);
                 }
             }

@@ -11,7 +11,7 @@ namespace Janus.Utils
             {
                 return null;
             }
-            return (int)(long)parsed;
+            return (int)parsed;
         }
     }
 }

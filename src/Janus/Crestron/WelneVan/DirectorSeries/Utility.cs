@@ -22,7 +22,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
         return 0;
       }
 
-      return (UInt16)((UInt16)bytes[0] + (((UInt16)bytes[1]) << 8));
+      return (UInt16)(bytes[0] + (bytes[1] << 8));
     }
 
     /// <summary>
@@ -35,8 +35,8 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
     {
       byte[] str = new byte[2];
 
-      str[0] = (byte)((UInt16)(value & (0xFF)));
-      str[1] = (byte)((UInt16)((value >> 8) & 0xFF));
+      str[0] = (byte)(value & 0xFF);
+      str[1] = (byte)((value >> 8) & 0xFF);
 
       return str;
     }
