@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AVSwitcherTests
 {
-    /// <summary>Jobs 1-9 and 11 of AVSwitcher, each as the SIMPL+ host runs it against the amplifier stand-in.</summary>
+    /// <summary>AVSwitcher's calls, each as the SIMPL+ host runs it against the amplifier stand-in.</summary>
     public class AmplifierJobTests
     {
         private const int D4600 = 1, M4800 = 2, M6400 = 3;

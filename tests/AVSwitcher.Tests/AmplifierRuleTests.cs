@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AVSwitcherTests
 {
-    /// <summary>The rules the amplifier jobs rest on: answer parsing, the per-model checks and the message queue.</summary>
+    /// <summary>The rules AVSwitcher's calls rest on: answer parsing, the per-model checks and the message queue.</summary>
     public class AmplifierRuleTests
     {
         private const int D4600 = 1, M4800 = 2, M6400 = 3, D2800 = 4;

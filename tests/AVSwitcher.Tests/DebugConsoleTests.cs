@@ -10,7 +10,7 @@ namespace AVSwitcherTests
     {
     }
 
-    /// <summary>Job 10, and job 1's bad address, whose answer is a debug message: the debug settings are global, so these run alone.</summary>
+    /// <summary>The debug console, and init's bad address, whose answer is a debug message: the debug settings are global, so these run alone.</summary>
     [Collection("Debug console")]
     public class DebugConsoleTests
     {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace AVSwitcherTests
 {
-    /// <summary>Jobs 12-14 (HTTP client, HTTP message queue, HTTP server), then the branches they rest on.</summary>
+    /// <summary>The HTTP client, HTTP message queue and HTTP server, then the branches they rest on.</summary>
     public class HttpTests
     {
         public static int FreePort()

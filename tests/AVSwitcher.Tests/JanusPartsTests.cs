@@ -9,7 +9,7 @@ using Xunit;
 
 namespace AVSwitcherTests
 {
-    /// <summary>The Janus building blocks under the jobs: the TCP client, MessageHandler's character spacing and the WebSocket.</summary>
+    /// <summary>The Janus building blocks: the TCP client, MessageHandler's character spacing and the WebSocket.</summary>
     public class JanusPartsTests
     {
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace AVSwitcherTests
 {
-    /// <summary>Job 15: UPnP discovery against a device played by the test on 127.0.0.1:1900.</summary>
+    /// <summary>UPnP discovery against a device played by the test on 127.0.0.1:1900.</summary>
     public class UpnpTests
     {
         private const string DESCRIPTION = "<root{0}><specVersion><major>1</major></specVersion><device>"
