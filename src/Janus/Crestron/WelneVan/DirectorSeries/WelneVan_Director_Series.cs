@@ -504,7 +504,7 @@ namespace Janus.Crestron.WelneVan.DirectorSeries
             CrestronConsole.PrintLine("CreateTCPConnection,  " + Ip_Address + " port = " + Port);
 
             var socket = new Janus.Comms.TCPSocketClient();
-            socket.Initialise(Ip_Address, Port, 32000);
+            socket.Initialise(Ip_Address, Port, Janus.Comms.Socket.DEFAULT_BUFFERSIZE);
 
             if (_msgHandlerNew != null)     // Called again: the previous connection and its poll go first
             {
